@@ -24,12 +24,12 @@ namespace XpressnetLib
             get { return _address; }
         }
         /// <summary>
-        /// Four accessory addresses share one group, so addresses 0 to 3 give group 0 and address 5
-        /// gives group 1.
+        /// Four accessory addresses share one group, so addresses 1 to 4 give group 0 and addresses
+        /// 5 to 8 give group 1.
         /// </summary>
         public int GroupAddress
         {
-            get { return (_address / 4); }
+            get { return ((_address - 1) / 4); }
         }
         public bool Finished
         {

@@ -47,7 +47,7 @@ namespace XpressnetLib
         /// This flag and the buffer are static, so every connector instance shares one response
         /// state.
         /// </summary>
-        private static bool _gotResponse = true;
+        private static bool _gotResponse = false;
         private bool _timeout;
         private XpressnetSerialPort _serial = new XpressnetSerialPort();
         private int _timeoutMS = 50;
@@ -640,16 +640,14 @@ namespace XpressnetLib
             //command response --> check
             if (_gotResponse && _responseBuffer[0] == 0x42)
             {
-                bool finished = false;
+                bool finished = true;
                 byte addressByte = _responseBuffer[1];
                 byte infoByte = _responseBuffer[2];
                 string binString = Convert.ToString(infoByte, 2).PadLeft(8, '0');
 
-                // Here a set top bit is reported as finished, which is the reverse of
-                // AccessoryInformation.
                 if (binString[0] == '1')//if busy bit is set to 1, command couldn't be executed successfully yet
                 {
-                    finished = true;
+                    finished = false;
                 }
                 AccessoryType actType = (AccessoryType)Convert.ToInt16(binString.Substring(1, 2), 2);
                 int lastOutput = Convert.ToInt16(binString.Substring(3, 1));
