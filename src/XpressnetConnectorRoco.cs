@@ -44,15 +44,15 @@ namespace XpressnetLib
         //internal variables
         private bool _opened = false;
         /// <summary>
-        /// This flag and the buffer are static, so every connector instance shares one response
-        /// state.
+        /// Each connector keeps its own reply flag and buffer. The receive handler fills them on the
+        /// port's thread, so changes to both are made under the buffer's lock.
         /// </summary>
-        private static bool _gotResponse = false;
+        private volatile bool _gotResponse = false;
         private bool _timeout;
         private XpressnetSerialPort _serial = new XpressnetSerialPort();
         private int _timeoutMS = 50;
 
-        private static List<byte> _responseBuffer = new List<byte>();
+        private List<byte> _responseBuffer = new List<byte>();
         
         //*************
         //* CONSTRUCTORS
@@ -102,43 +102,64 @@ namespace XpressnetLib
         //clears the response buffer
         private void ClearBuffer()
         {
-            _responseBuffer.Clear();
-            // Every command clears the buffer before it sends, so a reply counts only if it
-            // arrives after the command was written.
-            _gotResponse = false;
+            lock (_responseBuffer)
+            {
+                _responseBuffer.Clear();
+                // Every command clears the buffer before it sends, so a reply counts only if it
+                // arrives after the command was written.
+                _gotResponse = false;
+            }
+        }
+
+        //high address byte (Xpressnet 21.3): 0 for a short address up to 99, else the upper bits
+        //of the long address with the two top bits set
+        private static int AddressHigh(int locoAddr)
+        {
+            if (locoAddr > 99)
+                return 0xC0 + (locoAddr >> 8);
+            return 0x00;
         }
 
         //used to handle responses 
-        private static void DataReceviedHandler(object sender, SerialDataReceivedEventArgs e)
+        private void DataReceviedHandler(object sender, SerialDataReceivedEventArgs e)
         {
             XpressnetSerialPort sp = (XpressnetSerialPort)sender;
-            // One event can carry part of a reply. A single-byte read is buffered but does not
-            // mark the reply as arrived.
-            int byteCount = sp.BytesToRead;
-            if (byteCount > 0)
+            List<XpressnetArgs> unrequested = new List<XpressnetArgs>();
+            lock (_responseBuffer)
             {
-                byte[] rx = new byte[byteCount];
-                sp.Read(rx, 0, byteCount);
-                for (int i = 0; i < byteCount; i++)
+                // One event can carry part of a reply. The reply counts as arrived only once its
+                // whole frame is buffered: the header's low nibble gives the data bytes, and the
+                // checksum follows them.
+                int byteCount = sp.BytesToRead;
+                if (byteCount > 0)
                 {
-                    _responseBuffer.Add(rx[i]);
+                    byte[] rx = new byte[byteCount];
+                    sp.Read(rx, 0, byteCount);
+                    for (int i = 0; i < byteCount; i++)
+                    {
+                        _responseBuffer.Add(rx[i]);
+                    }
                 }
-                if(byteCount > 1)
+                //if the server sends to another host -->
+                //this is received out of sequence -->
+                //so process the message without actually having been requested
+                //header byte 0xE3 & info byte 0x40 indicates such a message
+                //each whole one is taken out of the buffer, so it is neither raised again nor read as a reply
+                while(_responseBuffer.Count > 4 && _responseBuffer[0] == 0xE3 && _responseBuffer[1] == 0x40)
+                {
+                    //create new args
+                    XpressnetArgs xa = new XpressnetArgs(XpressnetMessage.AnotherDevice, _responseBuffer[3], _responseBuffer[2]);
+                    unrequested.Add(xa);
+                    _responseBuffer.RemoveRange(0, 5);
+                }
+                if(_responseBuffer.Count > 0 && _responseBuffer.Count >= (_responseBuffer[0] & 0x0F) + 2)
                 {
                     _gotResponse = true;
                 }
             }
-            //if the server sends to another host -->
-            //this is received out of sequence -->
-            //so process the message without actually having been requested
-            //header byte 0xE3 & info byte 0x40 indicates such a message
-            if(_gotResponse && _responseBuffer[0] == 0xE3 && _responseBuffer[1] == 0x40)
-            {
-                //create new args
-                XpressnetArgs xa = new XpressnetArgs(XpressnetMessage.AnotherDevice, _responseBuffer[3], _responseBuffer[2]);
-                //raise the unrequested message event
+            //raise the unrequested message event, outside the lock
+            foreach (XpressnetArgs xa in unrequested)
                 sp.ProcessUnrequestedMessage(xa);
-            }
         }
 
         //******** PUBLIC METHODS
@@ -203,20 +224,18 @@ namespace XpressnetLib
                 // The checksum is the XOR of every byte before it, so a change to any byte in the
                 // command must also go into this value.
                 int check = 0xE4 ^ instr; // ^ = bitwise exclusive-OR --> XOR
-                check ^= 0x00; 
-                // Only the low byte of the address is sent with a zero high byte, so addresses
-                // above 255 are cut short in the frame.
+                check ^= AddressHigh(locoAddr); 
                 check ^= locoAddr;
                 check ^= speed;
 
                 //build and send command
-                byte[] tx = { 0xE4, instr, 0x00, (byte)locoAddr, (byte)speed, (byte)check };
+                byte[] tx = { 0xE4, instr, (byte)AddressHigh(locoAddr), (byte)locoAddr, (byte)speed, (byte)check };
                 _serial.Write(tx, 0, 6);
                 DateTime now = DateTime.Now;
                 TimeSpan ts = new TimeSpan(0, 0, 0, 0, _timeoutMS);
                 DateTime end = now.Add(ts);
                 // This busy-waits on the shared flag, which the receive event sets on another
-                // thread. The loop ends after about 50 ms if no reply of at least two bytes comes.
+                // thread. The loop ends after about 50 ms if no whole reply comes.
                 while (!_gotResponse && !_timeout)
                 {
                     if(now >= end)
@@ -259,8 +278,9 @@ namespace XpressnetLib
             {
                 //build and send command
                 int check = 0xE3 ^ 0x00; 
+                check ^= AddressHigh(locoAddr);
                 check ^= locoAddr;
-                byte[] tx = { 0xE3, 0x00, 0x00, (byte)locoAddr, (byte)check };
+                byte[] tx = { 0xE3, 0x00, (byte)AddressHigh(locoAddr), (byte)locoAddr, (byte)check };
                 _serial.Write(tx, 0, 5);
                 DateTime now = DateTime.Now;
                 TimeSpan ts = new TimeSpan(0, 0, 0, 0, _timeoutMS);
@@ -347,8 +367,9 @@ namespace XpressnetLib
                 ClearBuffer();
                 _timeout = false;
 
-                // If the information request fails, nothing is sent and the method returns false.
-                if (oldInfo != null)
+                // If the information request fails, or the function is not 0 to 12, nothing is sent
+                // and the method returns false.
+                if (oldInfo != null && function >= 0 && function <= 12)
                 {
                     byte funcByte = 0x00;
                     string fValueBit = "0";
@@ -391,14 +412,13 @@ namespace XpressnetLib
                         funcByte = Convert.ToByte(temp, 2);
                     }
 
-                    // A function above 12 leaves funcByte at zero with the f0 to f4 instruction,
-                    // so it clears f0 to f4.
                     int check = 0xE4 ^ instr;
+                    check ^= AddressHigh(locoAddr);
                     check ^= locoAddr;
                     check ^= funcByte;
 
                     //build and send command
-                    byte[] tx = { 0xE4, (byte)instr, 0x00, (byte)locoAddr, funcByte, (byte)check };
+                    byte[] tx = { 0xE4, (byte)instr, (byte)AddressHigh(locoAddr), (byte)locoAddr, funcByte, (byte)check };
                     _serial.Write(tx, 0, 6);
                     DateTime now = DateTime.Now;
                     TimeSpan ts = new TimeSpan(0, 0, 0, 0, _timeoutMS);
@@ -604,8 +624,7 @@ namespace XpressnetLib
         //not a 100% sure if it works
         public AccessoryInfo AccessoryOperate(int accAddr, bool action, int output)
         {
-            _responseBuffer.Clear();
-            _gotResponse = false;
+            ClearBuffer();
             _timeout = false;
             if (_opened)
             {

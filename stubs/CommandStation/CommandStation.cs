@@ -58,6 +58,10 @@ namespace XpressnetStandIn
         //the path of the slave side, to be opened as the serial port
         public string PortName { get; }
 
+        //bytes written at a time, with a pause between, as a line that hands a frame to the port in
+        //pieces; 0 writes each frame whole
+        public int ChunkSize { get; set; }
+
         //a handheld takes the loco: the interface tells the PC without being asked
         public void OperateFromAnotherDevice(int address)
         {
@@ -111,7 +115,8 @@ namespace XpressnetStandIn
             switch (f[0])
             {
                 case 0xE4://speed and direction, function groups
-                    loco = LocoAt(f[2] * 256 + f[3]);
+                    //the two top bits of the high address byte mark a long address
+                    loco = LocoAt((f[2] & 0x3F) * 256 + f[3]);
                     loco.HeldByAnotherDevice = false;
                     if (f[1] >= 0x10 && f[1] <= 0x13)
                     {
@@ -127,7 +132,7 @@ namespace XpressnetStandIn
                     Send(0x01, 0x04);
                     break;
                 case 0xE3://loco information
-                    loco = LocoAt(f[2] * 256 + f[3]);
+                    loco = LocoAt((f[2] & 0x3F) * 256 + f[3]);
                     Send(0xE4, (byte)((loco.HeldByAnotherDevice ? 0x08 : 0x00) | loco.StepCode), loco.SpeedAndDirection, loco.FunctionsA, loco.FunctionsB);
                     break;
                 case 0x80://emergency stop: speed 0, direction kept
@@ -184,7 +189,13 @@ namespace XpressnetStandIn
                 tx[i] = data[i];
                 tx[data.Length] ^= data[i];
             }
-            _master.Write(tx, 0, tx.Length);
+            int chunk = ChunkSize > 0 ? ChunkSize : tx.Length;
+            for (int i = 0; i < tx.Length; i += chunk)
+            {
+                if (i > 0)
+                    Thread.Sleep(2);
+                _master.Write(tx, i, Math.Min(chunk, tx.Length - i));
+            }
         }
     }
 }

@@ -4,15 +4,10 @@ using Xunit;
 using XpressnetLib;
 using XpressnetStandIn;
 
-//the connector keeps its reply buffer and flag in static fields
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace XpressnetLib.Tests
 {
     public class XpressnetConnectorRocoTests : IDisposable
     {
-        //the first command in the process meets the shared reply state as it starts
-        private static bool _lightsBeforeAnyCommand = new XpressnetConnectorRoco("unused").LocoLights(3, true);
         private CommandStation _station = new CommandStation();
         private XpressnetConnectorRoco _xnet;
 
@@ -45,7 +40,6 @@ namespace XpressnetLib.Tests
         [Fact]
         public void CommandsBeforeConnectAnswerFalseOrNull()
         {
-            Assert.False(_lightsBeforeAnyCommand);
             Assert.False(_xnet.LocoLights(3, true));
             Assert.False(_xnet.LocoSetFunction(3, 6, true));
             Assert.False(_xnet.LocoSetSpeedAndDirection(3, 28, 10, true));
@@ -74,6 +68,19 @@ namespace XpressnetLib.Tests
             Assert.Equal(28, li.Steps);
             Assert.Equal(12, li.Speed);
             Assert.False(li.Direction);
+
+            //a long address drives its own loco, not the one at its low byte
+            Assert.True(_xnet.LocoSetSpeedAndDirection(1000, 28, 7, true));
+            Assert.Equal(7, _xnet.LocoInformation(1000).Speed);
+            Assert.Equal(0, _xnet.LocoInformation(232).Speed);
+
+            //replies that reach the port one or two bytes at a time
+            foreach (int chunk in new int[] { 1, 2 })
+            {
+                _station.ChunkSize = chunk;
+                Assert.True(_xnet.LocoSetSpeedAndDirection(3, 28, chunk, true));
+                Assert.Equal(chunk, _xnet.LocoInformation(3).Speed);
+            }
         }
 
         [Fact]
@@ -86,6 +93,10 @@ namespace XpressnetLib.Tests
             LocoInfo li = _xnet.LocoInformation(5);
             for (int function = 0; function <= 12; function++)
                 Assert.Equal(function == 1 || function == 5 || function == 8 || function == 9 || function == 12, li.FunctionStatus(function));
+
+            //a long address keeps its own functions
+            Assert.True(_xnet.LocoSetFunction(1005, 1, true));
+            Assert.False(_xnet.LocoInformation(237).FunctionStatus(1));
         }
 
         [Fact]
@@ -151,6 +162,19 @@ namespace XpressnetLib.Tests
             Assert.True(raised.Wait(2000));
             Assert.Equal(XpressnetMessage.AnotherDevice, args.Message());
             Assert.Equal(9, args.AddressLow());
+
+            //the next broadcast, in short pieces, names its own loco
+            raised.Reset();
+            _station.ChunkSize = 2;
+            _station.OperateFromAnotherDevice(10);
+            Assert.True(raised.Wait(2000));
+            Assert.Equal(10, args.AddressLow());
+
+            //broadcasts back to back each raise the event
+            _station.ChunkSize = 0;
+            _station.OperateFromAnotherDevice(11);
+            _station.OperateFromAnotherDevice(12);
+            Assert.True(SpinWait.SpinUntil(() => args.AddressLow() == 12, 2000));
             Assert.False(_xnet.LocoInformation(9).IsFree);
         }
     }
