@@ -80,7 +80,7 @@ namespace XpressnetLib
                 binValue = Convert.ToString(_funcB, 2).PadLeft(8, '0');
                 // Any value outside 0 to 4 lands here. A function above 12 or below 0 gives an
                 // index outside the string and throws.
-                funcStatus = binValue[8 - ((function - 4))];
+                funcStatus = binValue[8 - (function - 4)];
             }
             if (funcStatus == '1')
                 return true;

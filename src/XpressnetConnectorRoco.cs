@@ -589,7 +589,6 @@ namespace XpressnetLib
             if (_gotResponse && _responseBuffer[0] == 0x42)
             {
                 bool finished = true;
-                byte addressByte = _responseBuffer[1];
                 byte infoByte = _responseBuffer[2];
                 string binString = Convert.ToString(infoByte, 2).PadLeft(8, '0');
 
@@ -641,7 +640,7 @@ namespace XpressnetLib
                 int check = 0x52 ^ highAddressByte;
                 check ^= outputByte;   //Xpressnet description says startbyte is 0x5 in 21.7 but in 21.8 it is 0x4
                 //build and send command
-                byte[] tx = { 0x52, (byte)highAddressByte, (byte)outputByte, (byte)check };
+                byte[] tx = { 0x52, (byte)highAddressByte, outputByte, (byte)check };
                 _serial.Write(tx, 0, 4);
                 DateTime now = DateTime.Now;
                 TimeSpan ts = new TimeSpan(0, 0, 0, 0, _timeoutMS);
@@ -660,7 +659,6 @@ namespace XpressnetLib
             if (_gotResponse && _responseBuffer[0] == 0x42)
             {
                 bool finished = true;
-                byte addressByte = _responseBuffer[1];
                 byte infoByte = _responseBuffer[2];
                 string binString = Convert.ToString(infoByte, 2).PadLeft(8, '0');
 
