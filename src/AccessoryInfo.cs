@@ -40,7 +40,8 @@ namespace XpressnetLib
             get { return _type; } 
         }
         /// <summary>
-        /// Holds the single bit read from the response's output position, not a full nibble.
+        /// Holds the reply's nibble flag, not a full nibble: 0 for the lower two addresses of the
+        /// group, 1 for the upper two.
         /// </summary>
         public int Nibble
         {

@@ -556,21 +556,21 @@ namespace XpressnetLib
                 //decode address
                 accAddr = accAddr - 1;
                 int highAddressByte = accAddr / 4;
-                int lowAddressByte = 0;
+                int nibble = 0;
                 // Positions 2 and 3 in a group ask for the upper nibble, and positions 0 and 1 ask
                 // for the lower one.
                 if ((accAddr - (highAddressByte * 4)) > 1)//accAddr lower than min 3?
                 {
-                    lowAddressByte = 1;
+                    nibble = 1;
                 }
 
                 int check = 0x42 ^ highAddressByte;
                 // 0x80 + nibble is the second data byte, so it is folded into the checksum like
                 // the bytes before it.
-                check ^= 0x80 + lowAddressByte;
+                check ^= 0x80 + nibble;
 
                 //build and send command
-                byte[] tx = { 0x42, (byte)highAddressByte, (byte)(0x80 + lowAddressByte), (byte)check };
+                byte[] tx = { 0x42, (byte)highAddressByte, (byte)(0x80 + nibble), (byte)check };
                 _serial.Write(tx, 0, 4);
                 DateTime now = DateTime.Now;
                 TimeSpan ts = new TimeSpan(0, 0, 0, 0, _timeoutMS);
@@ -598,8 +598,8 @@ namespace XpressnetLib
                 {
                     finished = false;
                 }
-                AccessoryType actType = (AccessoryType)Convert.ToInt16(binString.Substring(1, 2), 2);
-                int lastOutput = Convert.ToInt16(binString.Substring(3, 1));
+                AccessoryType accType = (AccessoryType)Convert.ToInt16(binString.Substring(1, 2), 2);
+                int nibble = Convert.ToInt16(binString.Substring(3, 1));
                 int res;
                 // accAddr is 0-based here. An even value takes the two lowest bits and an odd
                 // value takes the next two.
@@ -608,7 +608,7 @@ namespace XpressnetLib
                 else
                     res = Convert.ToInt16(binString.Substring(4, 2), 2);
                 // 1 is added back so that the reported address matches what the caller passed in.
-                AccessoryInfo ai = new AccessoryInfo(accAddr + 1, finished, actType, lastOutput, (OperationResult)res);
+                AccessoryInfo ai = new AccessoryInfo(accAddr + 1, finished, accType, nibble, (OperationResult)res);
                 ClearBuffer();
                 return ai;
             }
@@ -632,11 +632,11 @@ namespace XpressnetLib
                 int highAddressByte = accAddr / 4;
                 // The two low bits of the 0-based address give the position within the group. For
                 // example, address 7 gives 6 % 4 = 2, which is "10".
-                string groupAdress = Convert.ToString(accAddr % 4, 2).PadLeft(8, '0').Substring(6, 2);
+                string groupPosition = Convert.ToString(accAddr % 4, 2).PadLeft(8, '0').Substring(6, 2);
                 // The bits are laid out as 1000, the activate flag, the two position bits, then
                 // the output bit. The output must be 1 or 2, or the conversion throws. For
                 // example, address 7 with action on and output 2 gives 10001101.
-                byte outputByte = Convert.ToByte(("1000" + Convert.ToByte(action) + groupAdress + (output - 1)), 2);
+                byte outputByte = Convert.ToByte(("1000" + Convert.ToByte(action) + groupPosition + (output - 1)), 2);
                 int check = 0x52 ^ highAddressByte;
                 check ^= outputByte;   //Xpressnet description says startbyte is 0x5 in 21.7 but in 21.8 it is 0x4
                 //build and send command
@@ -666,15 +666,15 @@ namespace XpressnetLib
                 {
                     finished = false;
                 }
-                AccessoryType actType = (AccessoryType)Convert.ToInt16(binString.Substring(1, 2), 2);
-                int lastOutput = Convert.ToInt16(binString.Substring(3, 1));
+                AccessoryType accType = (AccessoryType)Convert.ToInt16(binString.Substring(1, 2), 2);
+                int nibble = Convert.ToInt16(binString.Substring(3, 1));
                 int res;
                 if (accAddr % 2 == 0)//test if accessory address is uneven or not
                     res = Convert.ToInt16(binString.Substring(6, 2), 2);
                 else
                     res = Convert.ToInt16(binString.Substring(4, 2), 2);
 
-                AccessoryInfo ai = new AccessoryInfo(accAddr + 1, finished, actType, lastOutput, (OperationResult)res);
+                AccessoryInfo ai = new AccessoryInfo(accAddr + 1, finished, accType, nibble, (OperationResult)res);
                 ClearBuffer();
                 return ai;
             }
